@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 
 namespace System.Management
@@ -9,13 +10,12 @@ namespace System.Management
 	/// <summary>One element of the devices file: its class is the element's name and its properties are its attributes.</summary>
 	public class ManagementObject : IDisposable
 	{
+		private readonly XElement element;
+
 		internal ManagementObject(XElement element)
 		{
 			this.element = element;
 		}
-
-		/// <summary>The element itself, whose nested elements are the objects associated with it.</summary>
-		internal XElement element { get; private set; }
 
 		/// <summary>The property's value, or null if the object lacks it.</summary>
 		public object this[string propertyName]
@@ -37,9 +37,9 @@ namespace System.Management
 	{
 		private readonly List<ManagementObject> objectsFound;
 
-		internal ManagementObjectCollection(List<ManagementObject> objectsFound)
+		internal ManagementObjectCollection(IEnumerable<XElement> elementsFound)
 		{
-			this.objectsFound = objectsFound;
+			this.objectsFound = elementsFound.Select(element => new ManagementObject(element)).ToList();
 		}
 
 		public IEnumerator<ManagementObject> GetEnumerator()

@@ -33,7 +33,7 @@ namespace System.Management
 			Match selectQuery = selectQueryPattern.Match(this.query);
 			if (selectQuery.Success)
 			{
-				return new ManagementObjectCollection(objectsWhere(devices, selectQuery).Select(element => new ManagementObject(element)).ToList());
+				return new ManagementObjectCollection(objectsWhere(devices, selectQuery));
 			}
 
 			Match associatorsQuery = associatorsQueryPattern.Match(this.query);
@@ -48,7 +48,7 @@ namespace System.Management
 				throw new ManagementException("Not found: " + associatorsQuery.Groups[1].Value + " " + readWqlString(associatorsQuery.Groups[3].Value));
 			}
 
-			return new ManagementObjectCollection(source.Elements().Select(element => new ManagementObject(element)).ToList());
+			return new ManagementObjectCollection(source.Elements());
 		}
 
 		public void Dispose()
