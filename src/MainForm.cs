@@ -40,7 +40,18 @@ namespace Dorneria.StablUsbId
 				return;
 			}
 
-			this.copyToClipboard(selectedDrive.serialNumber);
+			// The list shows an unusable serial as "-", so it is not copied for sending either.
+			if (!selectedDrive.hasUsableSerialNumber)
+			{
+				this.statusLabel.Text = "This drive has no serial number of its own, so nothing was copied.";
+				return;
+			}
+
+			if (!this.copyToClipboard(selectedDrive.serialNumber))
+			{
+				return;
+			}
+
 			this.statusLabel.Text = "Serial number " + selectedDrive.serialNumber + " copied to the clipboard.";
 		}
 
@@ -53,7 +64,11 @@ namespace Dorneria.StablUsbId
 				return;
 			}
 
-			this.copyToClipboard(this.usbIdController.reportForEmail(selectedDrive));
+			if (!this.copyToClipboard(this.usbIdController.reportForEmail(selectedDrive)))
+			{
+				return;
+			}
+
 			this.statusLabel.Text = "Details copied to the clipboard. Paste them into your email to Dorneria, LLC.";
 		}
 
@@ -157,17 +172,20 @@ namespace Dorneria.StablUsbId
 			this.statusLabel.Text = "Select a drive in the list first.";
 		}
 
-		private void copyToClipboard(string textToCopy)
+		/// <summary>False when the clipboard refused the text, so the caller does not report it as copied.</summary>
+		private bool copyToClipboard(string textToCopy)
 		{
 			try
 			{
 				Clipboard.SetText(textToCopy);
+				return true;
 			}
 			catch (Exception problem)
 			{
 				MessageBox.Show(this,
 					"The clipboard is in use by another program, so the text could not be copied." + Environment.NewLine + Environment.NewLine + problem.Message,
 					"STABL USB ID", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return false;
 			}
 		}
 
