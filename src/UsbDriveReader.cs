@@ -15,8 +15,9 @@ namespace Dorneria.StablUsbId
 
 			// Only disks that Windows reports on the USB interface are listed.
 			using (ManagementObjectSearcher diskDriveSearch = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive WHERE InterfaceType='USB'"))
+			using (ManagementObjectCollection diskDrives = diskDriveSearch.Get())
 			{
-				foreach (ManagementObject diskDrive in diskDriveSearch.Get())
+				foreach (ManagementObject diskDrive in diskDrives)
 				{
 					UsbDriveInfo driveInfo = new UsbDriveInfo();
 					driveInfo.model = readString(diskDrive, "Model");
@@ -96,13 +97,15 @@ namespace Dorneria.StablUsbId
 				// partition to its logical disks.
 				string partitionQuery = "ASSOCIATORS OF {Win32_DiskDrive.DeviceID=\"" + diskDeviceId + "\"} WHERE AssocClass=Win32_DiskDriveToDiskPartition";
 				using (ManagementObjectSearcher partitionSearch = new ManagementObjectSearcher(partitionQuery))
+				using (ManagementObjectCollection partitions = partitionSearch.Get())
 				{
-					foreach (ManagementObject partition in partitionSearch.Get())
+					foreach (ManagementObject partition in partitions)
 					{
 						string volumeQuery = "ASSOCIATORS OF {Win32_DiskPartition.DeviceID=\"" + readString(partition, "DeviceID") + "\"} WHERE AssocClass=Win32_LogicalDiskToPartition";
 						using (ManagementObjectSearcher volumeSearch = new ManagementObjectSearcher(volumeQuery))
+						using (ManagementObjectCollection volumes = volumeSearch.Get())
 						{
-							foreach (ManagementObject volume in volumeSearch.Get())
+							foreach (ManagementObject volume in volumes)
 							{
 								driveLetters.Add(readString(volume, "DeviceID"));
 								// The label is the first non-blank one found; later volumes only

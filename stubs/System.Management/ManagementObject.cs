@@ -33,7 +33,7 @@ namespace System.Management
 	}
 
 	/// <summary>The objects a query found, in the order of the devices file.</summary>
-	public class ManagementObjectCollection : IEnumerable<ManagementObject>
+	public class ManagementObjectCollection : IEnumerable<ManagementObject>, IDisposable
 	{
 		private readonly List<ManagementObject> objectsFound;
 
@@ -50,6 +50,10 @@ namespace System.Management
 		IEnumerator IEnumerable.GetEnumerator()
 		{
 			return this.GetEnumerator();
+		}
+
+		public void Dispose()
+		{
 		}
 	}
 
