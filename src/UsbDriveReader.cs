@@ -216,7 +216,7 @@ namespace Dorneria.StablUsbId
 
 			// For example, "1 USB drive found, 0 usable for licensing."
 			string drivesWord = this.drivesListed.Count == 1 ? "USB drive" : "USB drives";
-			return this.drivesListed.Count.ToString() + " " + drivesWord + " found, " + usableDriveCount.ToString() + " usable for licensing.";
+			return this.drivesListed.Count + " " + drivesWord + " found, " + usableDriveCount + " usable for licensing.";
 		}
 
 		/// <summary>Everything needed to build the drive's serial number into a license, gathered into one block of text for an email.</summary>
@@ -244,7 +244,7 @@ namespace Dorneria.StablUsbId
 		public static string versionText()
 		{
 			Version applicationVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-			return applicationVersion.Major.ToString() + "." + applicationVersion.Minor.ToString();
+			return applicationVersion.Major + "." + applicationVersion.Minor;
 		}
 	}
 }
